@@ -1,0 +1,4 @@
+namespace PstSplit.Core
+{
+    public class ViewModelBase : ObservableObject { }
+}
