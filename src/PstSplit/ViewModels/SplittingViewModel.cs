@@ -1,12 +1,8 @@
 using Aspose.Cells;
-using Aspose.Email.Mapi;
 using LicenseApi;
-using PdfReportGenerator;
 using PDF_Split_and_Merge.Models;
 using PstSplit.Core;
-using PstSplit.Helpers;
 using PstSplit.loggers;
-using PstSplit.Services;
 using PstSplit.Views;
 using System;
 using System.Collections.Generic;
@@ -265,12 +261,7 @@ namespace PstSplit.ViewModels
                 try
                 {
                     ThrowIfStopped();
-                    if (_mergeOptions.IsIndividualWorksheet)
-                        MergeIndividualWorksheet();
-                    else if (_mergeOptions.IsSingleWorksheet)
-                        MergeSingleWorksheet();
-                    else
-                        MergeCsvFiles();
+                    MergeCsv();
                 }
                 catch (OperationCanceledException)
                 {
@@ -925,7 +916,7 @@ namespace PstSplit.ViewModels
 
                 string header = null;
 
-                if (_splitOptions.HasHeaderRow && reader.MoveNext())
+                if (_splitOptions.HasHeaderRow && !_splitOptions.KeepHeaderRows && reader.MoveNext())
                 {
                     header = reader.Current;
                 }
@@ -1036,6 +1027,7 @@ namespace PstSplit.ViewModels
                 string header = null;
 
                 if (_splitOptions.HasHeaderRow &&
+                    !_splitOptions.KeepHeaderRows &&
                     reader.MoveNext())
                 {
                     header = reader.Current;
@@ -1749,6 +1741,10 @@ namespace PstSplit.ViewModels
                     MergeIndividualWorksheet();
                 else
                     MergeCsvFiles();
+            }
+            catch (OperationCanceledException)
+            {
+                throw;
             }
             catch (Exception ex)
             {

@@ -1,4 +1,3 @@
-using PDF_Split_and_Merge.ViewModels;
 using System;
 using System.Windows;
 using System.Windows.Data;

@@ -32,6 +32,14 @@ namespace PstSplit.loggers
             }
             return m_object;
         }
+        public static int getLineNumber([CallerLineNumber] int lineNumber = 0)
+        {
+            return lineNumber;
+        }
+        public static string getMethodName([CallerMemberName] string FunName = "")
+        {
+            return FunName;
+        }
         /// <summary>
         /// To Write Log Into the File from Parameter
         /// </summary>

@@ -3,7 +3,6 @@ using PDF_Split_and_Merge.Models;
 using PstSplit.Core;
 using PstSplit.ToolDetails;
 using PstSplit.ViewModels;
-using PstSplit.views;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -11,8 +10,6 @@ using System.IO;
 using System.Linq;
 using System.Windows;
 using PstSplit.loggers;
-using Solrevo_CSV_Split_and_Merge;
-using PDF_Split_and_Merge.ViewModels;
 
 namespace PstSplit.ViewModels
 {
