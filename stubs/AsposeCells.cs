@@ -325,31 +325,31 @@ namespace Aspose.Cells
             using var xml = XmlWriter.Create(output, new XmlWriterSettings { Indent = true, NewLineHandling = NewLineHandling.Entitize });
             xml.WriteStartDocument();
             xml.WriteProcessingInstruction("mso-application", "progid=\"Excel.Sheet\"");
-            xml.WriteStartElement("Workbook", ss);
+            xml.WriteStartElement("", "Workbook", ss);
             xml.WriteAttributeString("xmlns", "ss", null, ss);
             foreach (var sheet in Worksheets)
             {
-                xml.WriteStartElement("Worksheet", ss);
-                xml.WriteAttributeString("Name", ss, sheet.Name);
-                xml.WriteStartElement("Table", ss);
+                xml.WriteStartElement("", "Worksheet", ss);
+                xml.WriteAttributeString("ss", "Name", ss, sheet.Name);
+                xml.WriteStartElement("", "Table", ss);
                 foreach (var width in sheet.ColumnWidths.OrderBy(w => w.Key))
                 {
-                    xml.WriteStartElement("Column", ss);
-                    xml.WriteAttributeString("Index", ss, (width.Key + 1).ToString(CultureInfo.InvariantCulture));
-                    xml.WriteAttributeString("Width", ss, (width.Value * 5.25).ToString(CultureInfo.InvariantCulture));
+                    xml.WriteStartElement("", "Column", ss);
+                    xml.WriteAttributeString("ss", "Index", ss, (width.Key + 1).ToString(CultureInfo.InvariantCulture));
+                    xml.WriteAttributeString("ss", "Width", ss, (width.Value * 5.25).ToString(CultureInfo.InvariantCulture));
                     xml.WriteEndElement();
                 }
                 foreach (var row in sheet.AllRows())
                 {
-                    xml.WriteStartElement("Row", ss);
+                    xml.WriteStartElement("", "Row", ss);
                     if (sheet.RowHeights.TryGetValue(row.Index, out double height))
-                        xml.WriteAttributeString("Height", ss, height.ToString(CultureInfo.InvariantCulture));
+                        xml.WriteAttributeString("ss", "Height", ss, height.ToString(CultureInfo.InvariantCulture));
                     foreach (var cell in row.Cells.Values.Where(c => c.Value != null))
                     {
-                        xml.WriteStartElement("Cell", ss);
-                        xml.WriteAttributeString("Index", ss, (cell.Column + 1).ToString(CultureInfo.InvariantCulture));
-                        xml.WriteStartElement("Data", ss);
-                        xml.WriteAttributeString("Type", ss, IsNumber(cell.Value) ? "Number" : cell.Value is bool ? "Boolean" : "String");
+                        xml.WriteStartElement("", "Cell", ss);
+                        xml.WriteAttributeString("ss", "Index", ss, (cell.Column + 1).ToString(CultureInfo.InvariantCulture));
+                        xml.WriteStartElement("", "Data", ss);
+                        xml.WriteAttributeString("ss", "Type", ss, IsNumber(cell.Value) ? "Number" : cell.Value is bool ? "Boolean" : "String");
                         xml.WriteString(IsNumber(cell.Value) ? Convert.ToString(cell.Value, CultureInfo.InvariantCulture)
                             : cell.Value is bool flag ? (flag ? "1" : "0") : cell.StringValue);
                         xml.WriteEndElement();
