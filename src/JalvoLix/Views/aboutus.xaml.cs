@@ -21,6 +21,7 @@ namespace PstSplit.Views
             tbWebsiteLink.Text = CToolDetails.HomeLink;
             salesLink.Text = CToolDetails.SalesLink;
             supportLink.Text = CToolDetails.SupportLink;
+            copyright.Text = CToolDetails.Copyright;
         }
 
         private void Hyperlink_RequestNavigate(object sender, RequestNavigateEventArgs e)

@@ -2215,7 +2215,7 @@ namespace PstSplit.ViewModels
                             continue;
                         if (_isDemoVersion && row > 0 && demoRowsInCurrentFile >= DemoRowLimit)
                             break;
-                        string[] columns = line.Split(',');
+                        string[] columns = ParseCsvLine(line).ToArray();
 
                         for (int col = 0; col < columns.Length; col++)
                         {
