@@ -109,7 +109,7 @@ namespace PstSplit
                      string[] csvFiles = Directory.GetFiles(
                          folderDialog.FolderName,
                          "*.csv",
-                         SearchOption.AllDirectories);
+                         new EnumerationOptions { RecurseSubdirectories = true, MatchType = MatchType.Win32, AttributesToSkip = 0 });
 
                      foreach (var fileName in csvFiles)
                      {

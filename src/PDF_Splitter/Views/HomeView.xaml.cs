@@ -137,6 +137,7 @@ private readonly SemaphoreSlim _navLock = new(1, 1);
             {
                         try
                                     {
+                                                    _previewCts?.Cancel();
                                                     _previewCts = new CancellationTokenSource();
                                                                 var token = _previewCts.Token;
 
@@ -159,6 +160,7 @@ private readonly SemaphoreSlim _navLock = new(1, 1);
                                                                                                                                                                                                                                                                 var extension =
                                                                                                                                                                                                                                                                                     await Task.Run(() =>
                                                                                                                                                                                                                                                                                                             MimeDetectionService.DetectFileExtension(filePath));
+                                                                                                                                                                                                                                                                token.ThrowIfCancellationRequested();
 
                                                                                                                                                                                                                                                                                                                             string extensionToCheck;
 
@@ -417,7 +419,7 @@ if (parsedExtension != "csv")
 
                         css = Regex.Replace(
                             css,
-                            @"([^{]+)\{",
+                            @"([^{}]+)\{",
                             match =>
                             {
                                 string selector = match.Groups[1].Value.Trim();
@@ -831,8 +833,11 @@ function injectSheetHtml(index, base64Html)
     attachScroll(panel);
 }}
 
-function appendRows(base64)
+function appendRows(base64, index)
 {{
+    if (index != currentSheet)
+        return;
+
     var panel =
         document.querySelector("".sheet-content.active"");
 
@@ -926,7 +931,7 @@ document.addEventListener(""DOMContentLoaded"", function ()
             {
                 try
                 {
-                    PreviewBrowser.InvokeScript("appendRows", b64);
+                    PreviewBrowser.InvokeScript("appendRows", b64, sheetIndex);
                 }
                 catch
                 {

@@ -280,6 +280,7 @@ namespace PstSplit.ViewModels
                         CurrentFileStatus = "Failed";
                         Status = "Merge failed";
                     });
+                    throw;
                 }
 
                 return;
@@ -665,7 +666,7 @@ namespace PstSplit.ViewModels
                     return;
                 }
 
-                string timeStamp = DateTime.Now.ToString("yyyyMMdd-hh-mm-ss");
+                string timeStamp = DateTime.Now.ToString("yyyyMMdd-HH-mm-ss");
 
                 _sessionFolder = Path.Combine(
                     DestinationPath,
@@ -939,6 +940,7 @@ namespace PstSplit.ViewModels
                 }
 
                 int demoRows = 0;
+                int totalDataRows = CountDataRows(csv.Path, _splitOptions.HasHeaderRow && !_splitOptions.KeepHeaderRows, _splitOptions.KeepHeaderRows ? _splitOptions.KeepFirstRows : 0, _cts.Token);
                 while (true)
                 {
                     ThrowIfStopped();
@@ -977,7 +979,7 @@ namespace PstSplit.ViewModels
 
                     outputCount += rows.Count;
                     UpdateRecordCount(csv.FileName, outputCount, false);
-                    UpdateProgress(demoRows, Math.Max(1, demoRows));
+                    UpdateProgress(demoRows, Math.Max(1, totalDataRows));
                     indexer++;
 
                     if (_isDemoVersion && demoRows >= DemoRowLimit)
@@ -1141,16 +1143,12 @@ namespace PstSplit.ViewModels
                 {
                     try
                     {
+                        // Records Completed, Stopped or Failed itself
                         SplitBySizeStreaming(
                             csv,
                             outputFolder,
                             maxBytes,
                             extension);
-
-                        AddProcessedFile(
-                            csv.FileName,
-                            csv.Size,
-                            "Completed");
 
                         resultAdded = true;
                     }
@@ -1720,7 +1718,7 @@ namespace PstSplit.ViewModels
                     return;
                 }
 
-                if (!string.IsNullOrWhiteSpace(_mergeOptions.PrimaryFile))
+                if (_mergeOptions.UsePrimaryFile && !string.IsNullOrWhiteSpace(_mergeOptions.PrimaryFile))
                 {
                     var primaryCsv =
                         _selectedFiles.FirstOrDefault(x =>
@@ -1736,7 +1734,10 @@ namespace PstSplit.ViewModels
                 }
 
                 if (_mergeOptions.IsSingleWorksheet)
-                    MergeSingleWorksheet();
+                {
+                    if (!MergeSingleWorksheet())
+                        throw new IOException("Merge failed.");
+                }
                 else if (_mergeOptions.IsIndividualWorksheet)
                     MergeIndividualWorksheet();
                 else
@@ -1750,6 +1751,7 @@ namespace PstSplit.ViewModels
             {
                 CLogger.GetObject().WriteLog(ex.ToString(), CLogger.getLineNumber(), CLogger.getMethodName());
                 AddProcessedFile("Merge", "size", "Failed");
+                throw;
             }
         }
 
@@ -1982,7 +1984,8 @@ namespace PstSplit.ViewModels
                         "Completed");
                     UpdateRecordCount(
                         "Merged.csv",
-                        (int)Math.Min(totalRows, int.MaxValue)
+                        (int)Math.Min(totalRows, int.MaxValue),
+                        forceUpdate: true
                     );
                     Application.Current.Dispatcher.Invoke(() =>
                     {
@@ -2001,6 +2004,7 @@ namespace PstSplit.ViewModels
                 CLogger.GetObject().WriteLog(ex.ToString(), CLogger.getLineNumber(), CLogger.getMethodName());
 
                 AddProcessedFile("Merged.csv", "", "Failed");
+                throw;
             }
         }
         bool MergeSingleWorksheet()
@@ -2239,7 +2243,7 @@ namespace PstSplit.ViewModels
 
                     UpdateRecordCount(csv.FileName, fileRows, true);
                     UpdateProcessedFileStatus(csv.FileName, "Completed");
-                    UpdateProgress(processedFiles, _selectedFiles.Count);
+                    UpdateMergeProgress(_selectedFiles.Count, processedFiles);
                 }
 
                 string outputPath = GetUniqueMergedFileName(".xlsx");
@@ -2272,6 +2276,7 @@ namespace PstSplit.ViewModels
                     Status = "Merge failed";
                     IsIndeterminateProgress = false;
                 });
+                throw;
             }
         }
         #endregion MergeProcess

@@ -56,7 +56,7 @@ namespace PstSplit.loggers
 
                 if (string.IsNullOrEmpty(CurrentFilePath))
                 {
-                    string FileName = string.Join(m_FileName, DateTime.Now.ToString("yyyyMMdd_HHmmss"), ".txt");
+                    string FileName = string.Concat(m_FileName, DateTime.Now.ToString("yyyyMMdd_HHmmss"), ".txt");
                     CurrentFilePath = GetLogFilePath(FileName);
                 }
 
@@ -68,7 +68,7 @@ namespace PstSplit.loggers
                 }
                 if (objFileInfo.Length > m_MaxFileSize)
                 {
-                    string FileName = string.Join(m_FileName, DateTime.Now.ToString("yyyyMMdd_HHmmss"), ".txt");
+                    string FileName = string.Concat(m_FileName, DateTime.Now.ToString("yyyyMMdd_HHmmss"), ".txt");
                     CurrentFilePath = GetLogFilePath(FileName);
                 }
 

@@ -99,7 +99,7 @@ namespace PstSplit.ViewModels
                         new SplittingViewModel(
                             _selectedFiles!,
                             Nodes,
-                            GetSplitOptions(),
+                            Split ? GetSplitOptions() : new SplitOptions(),
                             GetMergeOptions(),
                             DestinationPath,
                             Split,
@@ -235,7 +235,7 @@ namespace PstSplit.ViewModels
         {
             return new MergeOptions
             {
-                UsePrimaryFile = true,
+                UsePrimaryFile = UsePrimaryFile,
                 PrimaryFile = SelectedPrimaryFile,
                 IsSingleWorksheet = IsSingleWorksheet,
                 IsIndividualWorksheet = IsIndividualWorksheet
@@ -464,7 +464,7 @@ namespace PstSplit.ViewModels
             }
         }
 
-        public bool IsSheetRangeEnabled => AllSheets;
+        public bool IsSheetRangeEnabled => !AllSheets;
 
         public int FromSheet
         {
