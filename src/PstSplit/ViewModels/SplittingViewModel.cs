@@ -940,7 +940,7 @@ namespace PstSplit.ViewModels
                 }
 
                 int demoRows = 0;
-                int totalDataRows = CountDataRows(csv.Path, _splitOptions.HasHeaderRow && !_splitOptions.KeepHeaderRows, _splitOptions.KeepHeaderRows ? _splitOptions.KeepFirstRows : 0, _cts.Token);
+                long processedBytes = 0;
                 while (true)
                 {
                     ThrowIfStopped();
@@ -964,6 +964,7 @@ namespace PstSplit.ViewModels
                         var row = reader.Current;
 
                         rows.Add(row);
+                        processedBytes += Encoding.UTF8.GetByteCount(row) + Encoding.UTF8.GetByteCount(Environment.NewLine);
                         count++;
                         demoRows++;
                         UpdateRecordCount(csv.FileName, outputCount + rows.Count, false);
@@ -979,7 +980,7 @@ namespace PstSplit.ViewModels
 
                     outputCount += rows.Count;
                     UpdateRecordCount(csv.FileName, outputCount, false);
-                    UpdateProgress(demoRows, Math.Max(1, totalDataRows));
+                    UpdateProgressByBytes(csv, processedBytes);
                     indexer++;
 
                     if (_isDemoVersion && demoRows >= DemoRowLimit)
