@@ -1527,12 +1527,12 @@ private async Task<string> ReadNextCsvRowsHtmlAsync(
     int batchSize,
     CancellationToken token)
 {
+    var rows = new List<string[]>();
+
     try
     {
         if (_csvParser == null)
             return string.Empty;
-
-        var rows = new List<string[]>();
 
         while (rows.Count < batchSize)
         {
@@ -1557,10 +1557,15 @@ private async Task<string> ReadNextCsvRowsHtmlAsync(
     {
         throw;
     }
-    catch (Exception)
+    catch (Exception ex)
     {
         _csvPreviewFinished = true;
-        return string.Empty;
+        MessageBox.Show(
+            "CSV preview failed.\n\n" + ex.Message,
+            "CSV Preview Error",
+            MessageBoxButton.OK,
+            MessageBoxImage.Error);
+        return BuildCsvRowsHtml(rows);
     }
 }
 

@@ -565,6 +565,17 @@ namespace PstSplit.ViewModels
                 yield return record.ToString();
         }
 
+        // A quoted field continues on the next line, as in ReadCsvLines
+        private static string ReadCsvRecord(StreamReader reader)
+        {
+            string record = reader.ReadLine();
+
+            while (record != null && record.Count(c => c == '"') % 2 != 0 && !reader.EndOfStream)
+                record += Environment.NewLine + reader.ReadLine();
+
+            return record;
+        }
+
         private List<string> ReadHeaderRows(IEnumerator<string> reader, int keepRows)
         {
             var rows = new List<string>();
@@ -1447,7 +1458,7 @@ namespace PstSplit.ViewModels
                         !_splitOptions.KeepHeaderRows &&
                         !reader.EndOfStream)
                     {
-                        headerRow = reader.ReadLine();
+                        headerRow = ReadCsvRecord(reader);
                     }
 
                     var duplicateRows = new List<string>();
@@ -1463,7 +1474,7 @@ namespace PstSplit.ViewModels
                             if (reader.EndOfStream)
                                 break;
 
-                            string? row = reader.ReadLine();
+                            string? row = ReadCsvRecord(reader);
                             if (row != null)
                                 duplicateRows.Add(row);
                         }
@@ -1533,7 +1544,7 @@ namespace PstSplit.ViewModels
                     {
                         ThrowIfStopped();
 
-                        string? line = reader.ReadLine();
+                        string? line = ReadCsvRecord(reader);
                         if (line == null)
                             continue;
 
@@ -1925,7 +1936,7 @@ namespace PstSplit.ViewModels
                             while (!reader.EndOfStream)
                             {
                                 ThrowIfStopped();
-                                string? line = reader.ReadLine();
+                                string? line = ReadCsvRecord(reader);
 
                                 if (line == null)
                                     continue;
@@ -2068,7 +2079,7 @@ namespace PstSplit.ViewModels
                             while (!reader.EndOfStream)
                             {
                                 ThrowIfStopped();
-                                string line = reader.ReadLine();
+                                string line = ReadCsvRecord(reader);
                                 if (line == null)
                                     continue;
 
@@ -2214,7 +2225,7 @@ namespace PstSplit.ViewModels
                         if (_cts.IsCancellationRequested)
                             return;
 
-                        string line = reader.ReadLine();
+                        string line = ReadCsvRecord(reader);
 
                         if (string.IsNullOrWhiteSpace(line))
                             continue;
