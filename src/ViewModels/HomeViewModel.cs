@@ -224,14 +224,14 @@ o => CSVFiles.Any(x => x.IsSelected));
                      }
                  }
 
-                 var pdfWorker = new ViewPageViewModel(checkedFiles);
+                 var viewPage = new ViewPageViewModel(checkedFiles);
 
-                 pdfWorker.Split = this.IsSplitSelected;
-                 pdfWorker.Merge = this.IsMergeSelected;
-                 pdfWorker.SkipAttachment = this.SkipAttachment;
+                 viewPage.Split = this.IsSplitSelected;
+                 viewPage.Merge = this.IsMergeSelected;
+                 viewPage.SkipAttachment = this.SkipAttachment;
 
-                 MainViewModel.Instance.ViewPage = pdfWorker;
-                 MainViewModel.Instance.CurrentView = pdfWorker;
+                 MainViewModel.Instance.ViewPage = viewPage;
+                 MainViewModel.Instance.CurrentView = viewPage;
              }
 
              catch (Exception ex)

@@ -1818,10 +1818,10 @@ namespace PstSplit.ViewModels
                 return;
 
             // file progress:
-            double Progress = (processedBytes * 100.0) / totalBytes;
-            Progress = Math.Clamp(Progress, 0, 100);
+            double progress = (processedBytes * 100.0) / totalBytes;
+            progress = Math.Clamp(progress, 0, 100);
 
-            QueueProgressUpdate(Progress, $"Merging {Progress:0.0}%", false);
+            QueueProgressUpdate(progress, $"Merging {progress:0.0}%", false);
         }
         bool ValidateHeaders()
         {
@@ -2026,7 +2026,7 @@ namespace PstSplit.ViewModels
                 ThrowIfStopped();
                 long completedBytes = 0;
                 string output = GetUniqueMergedFileName(".csv");
-                var totalFiles = _selectedFiles.Where(x => File.Exists(x.Path)).Sum(x => new FileInfo(x.Path).Length);
+                var totalInputBytes = _selectedFiles.Where(x => File.Exists(x.Path)).Sum(x => new FileInfo(x.Path).Length);
                 long processedBytes = 0;
                 long currentBytes = 0;
                 long totalRows = 0;
@@ -2101,7 +2101,7 @@ namespace PstSplit.ViewModels
                                 if (rows % 1000 == 0)
                                 {
                                     UpdateRecordCount(csv.FileName, rows,false);
-                                    UpdateMergeProgress(totalFiles, currentBytes);
+                                    UpdateMergeProgress(totalInputBytes, currentBytes);
                                 }
                             }
 
@@ -2109,7 +2109,7 @@ namespace PstSplit.ViewModels
                             writer.Flush();
                             UpdateRecordCount(csv.FileName, rows, true);
                             UpdateProcessedFileStatus(csv.FileName, "Completed");
-                            UpdateMergeProgress(totalFiles, processedBytes);
+                            UpdateMergeProgress(totalInputBytes, processedBytes);
                         }
                         catch (OperationCanceledException)
                         {
@@ -2292,7 +2292,7 @@ namespace PstSplit.ViewModels
             }
         }
         #endregion MergeProcess
-        #region Logos
+        #region Helpers
         
         int CountItems(SourceNode node)
         {
@@ -2660,6 +2660,6 @@ namespace PstSplit.ViewModels
         private string _destinationFolder;
         private int _processedCount;
         private double _progress;
-        #endregion Logos
+        #endregion Helpers
     }
 }

@@ -220,7 +220,7 @@ if (parsedExtension != "csv")
                    }
                             if (parsedExtension.Equals("csv", StringComparison.OrdinalIgnoreCase))
                 {
-                                    await LoadCsvPreviewWithAsposeAsync(filePath, token);
+                                    await LoadCsvPreviewAsync(filePath, token);
                                                 return;
                         }
 
@@ -287,7 +287,7 @@ if (parsedExtension != "csv")
 
             if (!string.IsNullOrEmpty(batchHtml))
                         {
-                            string b64 = HttpUtilityJsEscape(batchHtml);
+                            string b64 = ToBase64Utf8(batchHtml);
 
                             try
                             {
@@ -674,7 +674,7 @@ private void PreviewBrowser_LoadCompleted(
     _navTcs?.TrySetResult(true);
 }
 
-    private static string HttpUtilityJsEscape(string html)
+    private static string ToBase64Utf8(string html)
         => Convert.ToBase64String(Encoding.UTF8.GetBytes(html));
 
     
@@ -1193,7 +1193,7 @@ private void RenderHtmlInBrowser(string html)
                                 }
                                             }
 
-                                                                private async Task LoadCsvPreviewWithAsposeAsync(
+                                                                private async Task LoadCsvPreviewAsync(
     string path,
     CancellationToken token)
             {
