@@ -80,7 +80,7 @@ namespace PstSplit
                              
 
                              SubscribeFileSelection(added);
-                             RefreshIsAllSelected(); // ⭐ VERY IMPORTANT
+                             RefreshIsAllSelected();
                          }
                          catch (Exception ex)
                          {
@@ -162,7 +162,7 @@ namespace PstSplit
                                  SelectedCsv = added;
 
                              SubscribeFileSelection(added);
-                             RefreshIsAllSelected(); // ⭐ REQUIRED
+                             RefreshIsAllSelected();
                          }
                          catch (Exception ex)
                          {

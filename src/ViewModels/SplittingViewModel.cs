@@ -1197,8 +1197,7 @@ namespace PstSplit.ViewModels
 
                     string? headerRow = null;
 
-                    // Existing behavior:
-                    // if Keep Header Rows is NOT enabled,
+                    // If Keep Header Rows is NOT enabled,
                     // preserve and repeat a single CSV header row.
                     if (!_splitOptions.KeepHeaderRows &&
                         _splitOptions.HasHeaderRow &&

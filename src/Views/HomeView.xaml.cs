@@ -176,17 +176,15 @@ private readonly SemaphoreSlim _navLock = new(1, 1);
                                                                                                ?? string.Empty;
    }
 
-       var parsedExtension = extensionToCheck;
-
                // Check if supported
-                       if (!_supportedExtensions.Contains(parsedExtension))
+                       if (!_supportedExtensions.Contains(extensionToCheck))
                 {
                                     PreviewBrowser.NavigateToString(@"
                 <html><body style='background:#1e1e1e;color:white;font-family:Segoe UI;
                     display:flex;justify-content:center;align-items:center;height:100vh;margin:0;'>
                     <div style='text-align:center;'>
                         <h2>Preview Not Supported</h2>
-                        <p>." + parsedExtension + @" files are currently not supported.</p>
+                        <p>." + extensionToCheck + @" files are currently not supported.</p>
                     </div>
                 </body></html>");
 
@@ -196,7 +194,7 @@ private readonly SemaphoreSlim _navLock = new(1, 1);
 
                                         PreviewPlaceholder.Visibility = Visibility.Hidden;
 
-if (parsedExtension != "csv")
+if (extensionToCheck != "csv")
                 {
                                     PreviewBrowser.NavigateToString(@"
                         <html>
@@ -218,7 +216,7 @@ if (parsedExtension != "csv")
                                                 PreviewPlaceholder.Visibility = Visibility.Hidden;
                                                             return;
                    }
-                            if (parsedExtension.Equals("csv", StringComparison.OrdinalIgnoreCase))
+                            if (extensionToCheck.Equals("csv", StringComparison.OrdinalIgnoreCase))
                 {
                                     await LoadCsvPreviewAsync(filePath, token);
                                                 return;
@@ -1086,9 +1084,7 @@ private void RenderHtmlInBrowser(string html)
                     if (_csvParser == null || _csvParser.EndOfData)
                         return null;
 
-                    var fields = _csvParser.ReadFields();
-
-                    return fields;
+                    return _csvParser.ReadFields();
                 }
                 catch
                 {

@@ -16,7 +16,7 @@ namespace PstSplit.Views
             InitializeComponent();
             Title = CToolDetails.ToolTile;
             ToolName.Text = CToolDetails.ToolName + " v1.0.0.1";
-            Uri url = new Uri(CToolDetails.HomeLink.ToString());
+            Uri url = new Uri(CToolDetails.HomeLink);
             websiteLink.NavigateUri = url;
             tbWebsiteLink.Text = CToolDetails.HomeLink;
             salesLink.Text = CToolDetails.SalesLink;
