@@ -526,46 +526,19 @@ namespace PstSplit.ViewModels
             using var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
             using var reader = new StreamReader(stream, Encoding.UTF8, true);
 
-            var record = new StringBuilder();
-            bool inQuotes = false;
-
             while (!reader.EndOfStream)
             {
                 token.ThrowIfCancellationRequested();
 
-                string line = reader.ReadLine();
-                if (line == null)
+                string record = ReadCsvRecord(reader);
+                if (record == null)
                     continue;
 
-                if (record.Length > 0)
-                    record.AppendLine();
-
-                record.Append(line);
-
-                for (int i = 0; i < line.Length; i++)
-                {
-                    if (line[i] == '"')
-                    {
-                        if (i + 1 < line.Length && line[i + 1] == '"')
-                            i++;
-                        else
-                            inQuotes = !inQuotes;
-                    }
-                }
-
-                // A quoted field continues on the next line
-                if (inQuotes)
-                    continue;
-
-                yield return record.ToString();
-                record.Clear();
+                yield return record;
             }
-
-            if (record.Length > 0)
-                yield return record.ToString();
         }
 
-        // A quoted field continues on the next line, as in ReadCsvLines
+        // One CSV record: a quoted field continues on the next line
         private static string ReadCsvRecord(StreamReader reader)
         {
             string record = reader.ReadLine();
